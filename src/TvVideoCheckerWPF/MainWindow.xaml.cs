@@ -150,8 +150,8 @@ public partial class MainWindow : Window
         // Display settings
         lblProfileLabel.Text = T("profile");
         lblFormatsTitle.Text = T("fmt_title");
-        btnFmtAll.Content = T("fmt_all");
-        btnFmtAvi.Content = T("fmt_avi");
+        btnFmtAll.Content = T("fmt_all_btn");
+        btnFmtAvi.Content = T("fmt_avi_btn");
         foreach (System.Windows.Controls.CheckBox c in pnlFormats.Children)
             if ((string)c.Tag! == "other") c.Content = T("fmt_other");
         UpdateFormatsButton();
@@ -495,7 +495,7 @@ public partial class MainWindow : Window
         string list = chosen.Count == total ? T("fmt_all")
             : chosen.Count <= 3 ? string.Join(", ", chosen.Select(g => ds(g.Id)))
             : T("fmt_n", chosen.Count, total);
-        btnFormats.Content = T("fmt") + ": " + list + "  ▾";
+        btnFormats.Content = T("fmt_btn") + ": " + list + "  ▾";
     }
 
     private void CboOutput_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -1103,6 +1103,6 @@ public partial class MainWindow : Window
         var result = UpsellDialog.Show(this, _lang, "TV Video Checker", "tv-video-checker", BuyProUrl,
             Array.ConvertAll(UpsellFeatureKeys, k => T(k)), featureKey == null ? null : T(featureKey),
             featureKey?.Replace("upf_", ""));
-        if (result != UpsellDialog.ProResult.None) BtnHaveKey_Click(this, new RoutedEventArgs());
+        if (result != UpsellDialog.Choice.None) BtnHaveKey_Click(this, new RoutedEventArgs());
     }
 }

@@ -140,6 +140,31 @@ public static class FfmpegMedia
         string ffmpeg, IReadOnlyList<string> args, double totalSeconds,
         IProgress<double>? progress, CancellationToken ct)
     {
+        var errTail = new Queue<string>();
+        var exitCode = await RunLinesAsync(ffmpeg, args, line =>
+        {
+            if (totalSeconds > 0 && line.StartsWith("out_time_us=", StringComparison.Ordinal)
+                && long.TryParse(line.AsSpan(12), NumberStyles.Integer, CI, out var us) && us >= 0)
+                progress?.Report(Math.Min(1.0, us / 1_000_000.0 / totalSeconds));
+        }, l =>
+        {
+            lock (errTail)
+            {
+                errTail.Enqueue(l);
+                // Only the last 12 stderr lines are kept for the error message.
+                if (errTail.Count > 12) errTail.Dequeue();
+            }
+        }, ct).ConfigureAwait(false);
+        if (exitCode != 0)
+            throw new FfmpegException(LastError(errTail));
+    }
+
+    /// <summary>ffmpeg start -> each stdout and stderr line to its callback -> WaitForExit; returns the exit
+    /// code. Kills the process tree on cancel and then throws OperationCanceledException.</summary>
+    public static async Task<int> RunLinesAsync(
+        string ffmpeg, IReadOnlyList<string> args, Action<string>? stdoutLine,
+        Action<string>? stderrLine, CancellationToken ct)
+    {
         var psi = new ProcessStartInfo(ffmpeg)
         {
             UseShellExecute = false, CreateNoWindow = true,
@@ -148,8 +173,6 @@ public static class FfmpegMedia
             StandardOutputEncoding = System.Text.Encoding.UTF8,
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
-
-        var errTail = new Queue<string>();
 
         ct.ThrowIfCancellationRequested();
         using var proc = Process.Start(psi)!;
@@ -162,30 +185,19 @@ public static class FfmpegMedia
         {
             string? l;
             while ((l = await proc.StandardError.ReadLineAsync()) != null)
-                lock (errTail)
-                {
-                    errTail.Enqueue(l);
-                    // Only the last 12 stderr lines are kept for the error message.
-                    if (errTail.Count > 12) errTail.Dequeue();
-                }
+                stderrLine?.Invoke(l);
         });
 
         string? line;
         while ((line = await proc.StandardOutput.ReadLineAsync()) != null)
-        {
-            if (totalSeconds > 0 && line.StartsWith("out_time_us=", StringComparison.Ordinal)
-                && long.TryParse(line.AsSpan(12), NumberStyles.Integer, CI, out var us) && us >= 0)
-                progress?.Report(Math.Min(1.0, us / 1_000_000.0 / totalSeconds));
-        }
+            stdoutLine?.Invoke(line);
         // Not cancellable, so the exit is still awaited after a kill.
         await proc.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
         await errCollect.ConfigureAwait(false);
 
-        // Checked before the exit code so a cancel surfaces as cancellation, not as
-        // FfmpegException.
+        // Checked before the exit code so a cancel surfaces as cancellation, not as a failure.
         ct.ThrowIfCancellationRequested();
-        if (proc.ExitCode != 0)
-            throw new FfmpegException(LastError(errTail));
+        return proc.ExitCode;
     }
 
     /// <summary>ffmpeg stderr: after noise filtering, the last line is usually the real cause (avoid "error While decoding" noise).</summary>

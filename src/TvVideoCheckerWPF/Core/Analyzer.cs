@@ -86,34 +86,34 @@ public static class Analyzer
             Add("bitrate", Severity.Risk, FixKind.None, mbps.ToString("0", CultureInfo.InvariantCulture), p.MaxBitrateMbps.ToString(CultureInfo.InvariantCulture));
 
         // 10-bit HEVC
-        if (v.Codec == "hevc" && v.BitDepth > 8 && p.Hevc10Bit != Support.Ok) { Add("hevc10", Sev(p.Hevc10Bit), FixKind.Reencode); reEncVideo = true; }
+        if (v.Codec == "hevc" && v.BitDepth > 8 && p.Hevc10Bit != Support.Yes) { Add("hevc10", Sev(p.Hevc10Bit), FixKind.Reencode); reEncVideo = true; }
         // 10-bit / 4:2:2 / 4:4:4 AVC
         if (v.Codec == "h264" && (v.BitDepth > 8 || v.Profile.Contains("High 10") || v.Profile.Contains("4:2:2") || v.Profile.Contains("4:4:4")))
         {
             // Add drops Ok severities, so this is recorded only when the profile lacks full
             // support.
             Add("h264_hi10", Sev(p.H264Hi10), FixKind.Reencode, v.Profile);
-            if (p.H264Hi10 != Support.Ok) reEncVideo = true;
+            if (p.H264Hi10 != Support.Yes) reEncVideo = true;
         }
         // HDR / Dolby Vision
-        if (v.IsDolbyVision && p.DolbyVision != Support.Ok) Add("dolby_vision", Severity.Risk, FixKind.None);
-        else if (v.IsHdr && p.Hdr != Support.Ok) Add("hdr", Severity.Risk, FixKind.None);
+        if (v.IsDolbyVision && p.DolbyVision != Support.Yes) Add("dolby_vision", Severity.Risk, FixKind.None);
+        else if (v.IsHdr && p.Hdr != Support.Yes) Add("hdr", Severity.Risk, FixKind.None);
 
         // MPEG-4 ASP features: global motion compensation and quarter-pel.
         if (v.Codec == "mpeg4")
         {
-            if (mi.Mpeg4Gmc) { Add("gmc", Sev(p.Mpeg4Gmc), FixKind.Reencode); if (p.Mpeg4Gmc != Support.Ok) reEncVideo = true; }
-            if (mi.Mpeg4Qpel) { Add("qpel", Sev(p.Mpeg4Qpel), FixKind.Reencode); if (p.Mpeg4Qpel != Support.Ok) reEncVideo = true; }
+            if (mi.Mpeg4Gmc) { Add("gmc", Sev(p.Mpeg4Gmc), FixKind.Reencode); if (p.Mpeg4Gmc != Support.Yes) reEncVideo = true; }
+            if (mi.Mpeg4Qpel) { Add("qpel", Sev(p.Mpeg4Qpel), FixKind.Reencode); if (p.Mpeg4Qpel != Support.Yes) reEncVideo = true; }
         }
 
         // Packed B-frames in MPEG-4 ASP.
         bool packedReencodeWorthIt = false;
-        if (mi.PackedBFrames && v.Codec == "mpeg4" && p.PackedBFrames != Support.Ok)
+        if (mi.PackedBFrames && v.Codec == "mpeg4" && p.PackedBFrames != Support.Yes)
         {
             Add("packed", Sev(p.PackedBFrames), FixKind.Remux);
             remux = true;
-            // The packed-frame fix is a repack, but the video is also marked ReencodeForPacked
-            // unless a full compress wins.
+            // The packed-frame fix is a repack that also unpacks the B-frames (CopyUnpackBFrames),
+            // unless a full re-encode wins.
             packedReencodeWorthIt = true;
         }
 
@@ -154,7 +154,7 @@ public static class Analyzer
             {
                 audioProblems++;
                 // A stream that fits the target is fixed by the repack; otherwise it gets converted.
-                Add(aerr, asev, audOk ? FixKind.Remux : FixKind.Convert, CodecDisplay.Audio(aus.Codec, aus.Profile), aus.Channels.ToString());
+                Add(aerr, asev, audOk ? FixKind.Remux : FixKind.Audio, CodecDisplay.Audio(aus.Codec, aus.Profile), aus.Channels.ToString());
 
                 if (audOk) remux = true;
             }
@@ -180,7 +180,7 @@ public static class Analyzer
         if (cont == "avi" && mi.Audio.Count > 1) { Add("avi_multiaudio", Severity.Risk, FixKind.Remux, mi.Audio.Count.ToString()); remux = true; }
 
         // Image subtitles in an MKV target may not show on the TV.
-        if (mi.Subtitles.Any(s => s.IsImage) && p.ImageSubtitles != Support.Ok && target == "mkv")
+        if (mi.Subtitles.Any(s => s.IsImage) && p.ImageSubtitles != Support.Yes && target == "mkv")
             Add("image_subs", Severity.Risk, FixKind.None);
 
         // External .srt/.sub with a name that doesn't match the video, or in a legacy encoding.
@@ -192,10 +192,10 @@ public static class Analyzer
             Add("sub_encoding", Severity.Risk, FixKind.Subtitles, legacySubs[0].FileName, Sidecars.CodePageName(legacySubs[0].CodePage));
         bool sidecarFixable = looseSubs.Count > 0 || legacySubs.Count > 0;
 
-        // Precedence runs Reencode > Convert > Remux > Subtitles. Forced DTS conversions do not on
-        // their own raise the plan to Convert.
+        // Precedence runs Reencode > Audio > Remux > Subtitles. Forced DTS conversions do not on
+        // their own raise the plan to Audio.
         a.Plan.Kind = reEncVideo ? FixKind.Reencode
-                    : audPlan.Any(x => x.Item2 != AudioAction.Copy && !forced.Contains(x.Item1)) ? FixKind.Convert
+                    : audPlan.Any(x => x.Item2 != AudioAction.Copy && !forced.Contains(x.Item1)) ? FixKind.Audio
                     : remux      ? FixKind.Remux
                     : sidecarFixable ? FixKind.Subtitles
                     : FixKind.None;
@@ -209,7 +209,7 @@ public static class Analyzer
         if (a.Plan.Kind == FixKind.Subtitles) return a; // nothing else applies
 
         a.Plan.TargetContainer = target;
-        a.Plan.Video = reEncVideo ? VideoAction.Compress : packedReencodeWorthIt ? VideoAction.ReencodeForPacked : VideoAction.Copy;
+        a.Plan.Video = reEncVideo ? VideoAction.Reencode : packedReencodeWorthIt ? VideoAction.CopyUnpackBFrames : VideoAction.Copy;
         if (reEncVideo)
         {
             // Compress to the target container's own resolution cap, not the profile's base cap:
@@ -226,10 +226,10 @@ public static class Analyzer
         a.Plan.Audio.AddRange(audPlan);
         foreach (var s in mi.Subtitles)
         {
-            // MKV keeps every subtitle. Other targets convert text subtitles to SRT and drop image
+            // MKV keeps every subtitle. Other targets convert text subtitles to mov_text and drop image
             // subtitles.
             if (target == "mkv") a.Plan.Subtitles.Add((s, SubAction.Copy));
-            else a.Plan.Subtitles.Add((s, TextSubs.Contains(s.Codec) ? SubAction.ToSrt : SubAction.Drop));
+            else a.Plan.Subtitles.Add((s, TextSubs.Contains(s.Codec) ? SubAction.ToMovText : SubAction.Drop));
         }
         return a;
     }
@@ -248,13 +248,13 @@ public static class Analyzer
             // A DTS profile naming HD, MA or X is judged by DtsHd support, and all other DTS by
             // Dts support.
             Support r = s.Profile.Contains("HD") || s.Profile.Contains("MA") || s.Profile.Contains("X") ? p.DtsHd : p.Dts;
-            if (r != Support.Ok) { sev = Sev(r); return "dts"; }
+            if (r != Support.Yes) { sev = Sev(r); return "dts"; }
             // Playable DTS, but not inside this container.
             if (!p.AudioOk(c, "dts") && p.SupportsContainer(c)) { sev = Severity.Problem; return "acodec"; }
             return null;
         }
         // TrueHD is judged only by profile support, with no container or channel check.
-        if (s.Codec == "truehd") { if (p.TrueHd != Support.Ok) { sev = Sev(p.TrueHd); return "truehd"; } return null; }
+        if (s.Codec == "truehd") { if (p.TrueHd != Support.Yes) { sev = Sev(p.TrueHd); return "truehd"; } return null; }
         // The container can hold the audio but the TV can't play it there.
         if (p.SupportsContainer(c) && !p.AudioOk(c, s.Codec))
         { sev = Severity.Problem; return "acodec"; }

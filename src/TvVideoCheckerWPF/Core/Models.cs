@@ -10,8 +10,8 @@ public sealed class FixPlan
     public FixKind Kind;                             // None → nothing to fix
     public VideoAction Video;
     public string TargetContainer = "mkv";           // what the output file becomes
-    public readonly List<(AudioStream s, AudioAction a)> Audio = new();
-    public readonly List<(SubtitleStream s, SubAction a)> Subtitles = new();
+    public readonly List<(AudioStream Stream, AudioAction Action)> Audio = new();
+    public readonly List<(SubtitleStream Stream, SubAction Action)> Subtitles = new();
     public readonly List<SidecarSubtitle> Sidecars = new(); // loose .srt/.sub files to mux in
     /// <summary>
     /// Width and height are set together, and only when the source exceeds them.

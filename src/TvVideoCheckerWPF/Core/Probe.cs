@@ -101,7 +101,7 @@ public sealed class MediaInfo
 
     // -------------------------------------------------------------- parsing
 
-    public static readonly (string Group, string Label, string[] Exts)[] FormatGroups =
+    public static readonly (string Id, string Label, string[] Extensions)[] FormatGroups =
     [
         ("avi",  "AVI / DivX / Xvid",  [".avi", ".divx", ".xvid"]),
         ("mkv",  "MKV",                [".mkv", ".mk3d"]),
@@ -117,7 +117,7 @@ public sealed class MediaInfo
     /// A new extension in FormatGroups gets scanned from here, but ContainerFromExtension still
     /// maps it to "other" until it is listed there too.
     /// </summary>
-    public static readonly string[] VideoExtensions = FormatGroups.SelectMany(g => g.Exts).ToArray();
+    public static readonly string[] VideoExtensions = FormatGroups.SelectMany(g => g.Extensions).ToArray();
 
     static readonly Regex RxInput = new(@"^Input #0, (?<fmt>[^,]+(?:,[^,\s]+)*), from", RegexOptions.Compiled);
     static readonly Regex RxDuration = new(@"Duration: (?<h>\d+):(?<m>\d{2}):(?<s>\d{2}(?:\.\d+)?)", RegexOptions.Compiled);
