@@ -15,12 +15,7 @@ static class LicenseSignature
     const int SignatureBytes = 64;
 
     /// <summary>Whether the key has the signed shape, as opposed to the legacy five-group format.</summary>
-    internal static bool LooksSigned(string key)
-    {
-        var parts = key.Split('-');
-        return parts.Length == 3 && parts[0].Length > 0 && IsBase32(parts[1])
-            && FromBase32(parts[2]) is { Length: SignatureBytes };
-    }
+    internal static bool LooksSigned(string key) => Parse(key) is not null;
 
     /// <summary>True only when the key is for <paramref name="productCode"/> (or ALL) and its signature
     /// checks against the SubjectPublicKeyInfo given. A malformed key gives false, never an exception.</summary>
@@ -28,15 +23,23 @@ static class LicenseSignature
     {
         try
         {
-            if (!LooksSigned(key)) return false;
-            var parts = key.Split('-');
-            if (parts[0] != productCode && parts[0] != "ALL") return false;
+            if (Parse(key) is not var (product, content, signature)) return false;
+            if (product != productCode && product != "ALL") return false;
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64), out _);
-            return ecdsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "-" + parts[1]), FromBase32(parts[2])!,
+            return ecdsa.VerifyData(Encoding.ASCII.GetBytes(content), signature,
                 HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
         catch { return false; }
+    }
+
+    /// <summary>The product, the signed content ("PRODUCT-PAYLOAD") and the signature; null when the key
+    /// doesn't have the signed shape.</summary>
+    static (string Product, string Content, byte[] Signature)? Parse(string key)
+    {
+        var parts = key.Split('-');
+        if (parts.Length != 3 || parts[0].Length == 0 || !IsBase32(parts[1])) return null;
+        return FromBase32(parts[2]) is { Length: SignatureBytes } signature ? (parts[0], parts[0] + "-" + parts[1], signature) : null;
     }
 
     static bool IsBase32(string s) => s.Length > 0 && s.All(c => Base32Alphabet.Contains(c));
