@@ -279,8 +279,8 @@ public partial class MainWindow
         if (seq != _previewSeq) return;     // another file was selected meanwhile
 
         var info = new Evnevia.Shared.VideoInfo { Width = mv!.Width, Height = mv.Height, Hdr = mv.IsHdr,
-            Transfer = mi!.Container.Contains("mov") ? "arib-std-b67" : "smpte2084" };
-        var at = mi.Duration > TimeSpan.Zero ? TimeSpan.FromSeconds(mi.Duration.TotalSeconds * 0.10) : TimeSpan.Zero;
+            Transfer = mv.IsHlg ? "arib-std-b67" : "smpte2084" };
+        var at = mi!.Duration > TimeSpan.Zero ? TimeSpan.FromSeconds(mi.Duration.TotalSeconds * 0.10) : TimeSpan.Zero;
         var path = it.FullPath;
         var bmp = await Task.Run(() =>
         {

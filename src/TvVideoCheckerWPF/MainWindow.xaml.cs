@@ -706,9 +706,10 @@ public partial class MainWindow : Window
                 return list;
             }, cts.Token);
         }
-        catch (OperationCanceledException)
+        catch (Exception ex)
         {
-            Finish(T("cancelled"));
+            // A drive removed mid-walk must end the scan too, not leave the window busy.
+            Finish(ex is OperationCanceledException ? T("cancelled") : ex.Message);
             return;
         }
         if (found.Count == 0)

@@ -24,7 +24,8 @@ internal sealed class AppUpdate
 {
     /// <summary>
     /// There is no client-wide timeout. Limits are set per call instead: 10 seconds for
-    /// version.json and a 60-second stall cap per read while downloading.
+    /// version.json and a 60-second stall cap on the response headers and on each read while
+    /// downloading.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
     /// <summary>
@@ -234,7 +235,9 @@ internal sealed class AppUpdate
             var url = $"{_siteUrl}/{Uri.EscapeDataString(_installerName)}";
             if (!IsEvneviaUrl(url)) throw new InvalidOperationException("not a evnevia.com URL");
 
-            using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+            // The stall cap starts before the request, so a server that never answers fails too.
+            using var stall = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, stall.Token))
             {
                 resp.EnsureSuccessStatusCode();
                 // RequestMessage.RequestUri holds the final URI after HttpClient followed
@@ -250,7 +253,6 @@ internal sealed class AppUpdate
                     FileAccess.Write, FileShare.None, 81920, useAsync: true);
                 var buf = new byte[81920];
                 long done = 0;
-                using var stall = new CancellationTokenSource();
                 while (true)
                 {
                     // progress is per read: without a cap, a download that stops sending forever shows no error
@@ -273,6 +275,8 @@ internal sealed class AppUpdate
 
             // Hold the file open through verify and install, so its content can't be
             // swapped after the signature check.
+            // A lock left by an earlier download (declined or failed launch) is released first.
+            _updateLock?.Dispose();
             _updateLock = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // The check runs off the UI thread. FileShare.Read on the held lock still lets the
             // verifier and the installer open the file for reading.

@@ -60,7 +60,7 @@ public static class FfmpegMedia
             var f = Regex.Match(d, @"([\d.]+) fps");
             if (f.Success) fps = double.Parse(f.Groups[1].Value, CI);
             // sar pixel aspect, tv/pc range, progressive/interlaced order skipped
-            var t = Regex.Match(d, @"\b\w*(?:yuv|nv12|p010|gbr|rgb|gray)\w*\((?:(?:tv|pc), )?(?!progressive|top|bottom)([\w-]+)(?:/([\w-]+)/([\w-]+))?[,)]");
+            var t = Regex.Match(d, @"\b\w*(?:yuv|nv12|p010|gbr|rgb|gray)\w*\((?:(?:tv|pc), )?(?!progressive|top|bottom|(?:tv|pc)\b)([\w-]+)(?:/([\w-]+)/([\w-]+))?[,)]");
             if (t.Success)
                 // e.g. yuv420p10le(tv, bt2020nc/bt2020/smpte2084) -> the third entry is the transfer, else the single entry
                 transfer = t.Groups[3].Success ? t.Groups[3].Value : t.Groups[1].Value;
@@ -226,7 +226,8 @@ public static class FfmpegMedia
             ow = Math.Max(2, (int)Math.Round(info.Width * f) & ~1);
             oh = Math.Max(2, (int)Math.Round(info.Height * f) & ~1);
         }
-        else { ow = maxW & ~1; oh = maxW * 9 / 16 & ~1; }
+        // Without a size 16:9 is assumed, fitted to both the width and the height of the box.
+        else { ow = Math.Min(maxW, maxH * 16 / 9) & ~1; oh = ow * 9 / 16 & ~1; }
         var filter = new List<string> { $"scale={ow}:{oh}" };
         // Tone-mapping runs after scaling, and before the bgra conversion.
         if (info is { Hdr: true }) filter.Add(ToneMapFilter(info, "pc"));

@@ -12,7 +12,7 @@ public sealed class VideoStream
     public int Width, Height;
     public double Fps;
     public string PixFmt = ""; // yuv420p, yuv420p10le, p010le
-    public bool IsAttachedPicture, IsHdr, IsDolbyVision;
+    public bool IsAttachedPicture, IsHdr, IsHlg, IsDolbyVision;
 
     /// <summary>
     /// Formats naming 12 count as 12-bit, every other high-depth match as 10, and anything
@@ -136,7 +136,7 @@ public sealed class MediaInfo
     /// </summary>
     static readonly Regex RxRes = new(@"(?:^|, )(?<w>\d{2,5})x(?<h>\d{2,5})(?:[ ,\[]|$)", RegexOptions.Compiled);
     static readonly Regex RxFps = new(@", (?<f>\d+(?:\.\d+)?) fps", RegexOptions.Compiled);
-    static readonly Regex RxTbr = new(@", (?<f>\d+(?:\.\d+)?)k? tbr", RegexOptions.Compiled);
+    static readonly Regex RxTbr = new(@", (?<f>\d+(?:\.\d+)?)(?<k>k)? tbr", RegexOptions.Compiled);
     static readonly Regex RxPixFmt = new(@", (?<pf>(?:yuv|yuvj|nv|p0|gray|rgb|bgr|gbr)[a-z0-9]*)(?:\(|,|$)", RegexOptions.Compiled);
     static readonly Regex RxChannels = new(@"\d+ Hz, (?<ch>[^,]+)", RegexOptions.Compiled);
     /// <summary>
@@ -245,10 +245,11 @@ public sealed class MediaInfo
                 if (mr.Success) { v.Width = int.Parse(mr.Groups["w"].Value); v.Height = int.Parse(mr.Groups["h"].Value); }
                 var mfps = RxFps.Match(rest);
                 if (mfps.Success) v.Fps = double.Parse(mfps.Groups["f"].Value, CultureInfo.InvariantCulture);
-                else { var mt = RxTbr.Match(rest); if (mt.Success) v.Fps = double.Parse(mt.Groups["f"].Value, CultureInfo.InvariantCulture); }
+                else { var mt = RxTbr.Match(rest); if (mt.Success) v.Fps = double.Parse(mt.Groups["f"].Value, CultureInfo.InvariantCulture) * (mt.Groups["k"].Success ? 1000 : 1); }
                 var mpf = RxPixFmt.Match(rest);
                 if (mpf.Success) v.PixFmt = mpf.Groups["pf"].Value;
                 v.IsHdr = rest.Contains("smpte2084") || rest.Contains("arib-std-b67");
+                v.IsHlg = rest.Contains("arib-std-b67");
                 // Motion JPEG in AVI is real video. Elsewhere, mjpeg is treated as cover art only
                 // when the line says "attached".
                 v.IsAttachedPicture = rest.Contains("(attached pic)") || codec is "png" or "bmp"

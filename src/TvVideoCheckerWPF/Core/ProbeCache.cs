@@ -14,7 +14,7 @@ public sealed class ProbeCache
     /// Load discards files of any other version, so a change to the persisted shape needs a bump
     /// here.
     /// </summary>
-    public const int FormatVersion = 1;
+    public const int FormatVersion = 2;
     const int MaxEntries = 100_000; // above this the least recently seen entries go
 
     sealed class Entry
