@@ -79,7 +79,7 @@ public static class FfmpegRunner
         limit.CancelAfter(ProbeTimeout);
         try
         {
-            await RunAsync(ffmpeg, args, _ => { }, l => log.AppendLine(l), limit.Token).ConfigureAwait(false);
+            await FfmpegMedia.RunLinesAsync(ffmpeg, args, null, l => log.AppendLine(l), limit.Token).ConfigureAwait(false);
             return false;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return true; }
