@@ -123,12 +123,12 @@ public partial class MainWindow
 
             string progText = T("prog_fix", idx + 1, total, Path.GetFileName(it.FullPath));
             // Remaining time covers the rest of the current file and all files still waiting.
-            static double Div(FileItem i) => i.Analysis?.Plan.Kind == FixKind.Subtitles ? 0 : i.Media?.Duration.TotalSeconds ?? 0;
+            static double MediaSeconds(FileItem i) => i.Analysis?.Plan.Kind == FixKind.Subtitles ? 0 : i.Media?.Duration.TotalSeconds ?? 0;
             string Eta(double currentDoneSec)
             {
-                var restOfCurrent = Math.Max(0, Div(it!) - currentDoneSec);
-                double rest = restOfCurrent + (batch ? Items.Where(i => i.IsChecked && i.CanFix && !processed.Contains(i)).Sum(Div)
-                                                     : list.Where(i => !processed.Contains(i)).Sum(Div));
+                var restOfCurrent = Math.Max(0, MediaSeconds(it!) - currentDoneSec);
+                double rest = restOfCurrent + (batch ? Items.Where(i => i.IsChecked && i.CanFix && !processed.Contains(i)).Sum(MediaSeconds)
+                                                     : list.Where(i => !processed.Contains(i)).Sum(MediaSeconds));
                 var left = eta.Remaining(clock.Elapsed, rest);
                 return left is { } t ? "  ·  " + T("eta", BatchEta.Format(t, T("eta_h"), T("eta_min"), T("eta_lt_min"))) : "";
             }
@@ -141,8 +141,8 @@ public partial class MainWindow
             if (batch && PassesFilter(it)) { listFiles.SelectedItem = it; listFiles.ScrollIntoView(it); }
             ShowDetailIfSelected(it);
 
-            var output = OutputDirFor(it);
-            string? output1 = null;
+            var outDir = OutputDirFor(it);
+            string? outputPath = null;
             var writtenSubs = new List<string>();
             try
             {
@@ -165,15 +165,15 @@ public partial class MainWindow
                     continue;
                 }
 
-                Directory.CreateDirectory(output!);
+                Directory.CreateDirectory(outDir!);
                 double outFactor = a.Plan.Kind == FixKind.Reencode ? 0.60 + quality / 100.0 : 1.05;
                 long needed = (long)(it.SizeBytes * outFactor) + 50L * 1024 * 1024;
-                var drv = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(output!))!);
+                var drv = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(outDir!))!);
                 if (drv.IsReady && drv.AvailableFreeSpace < needed)
                     throw new IOException(T("err_space", $"{needed / 1073741824.0:0.0} GB"));
                 if (drv.IsReady && drv.DriveFormat.Equals("FAT32", StringComparison.OrdinalIgnoreCase) && it.SizeBytes >= 4227858431L)
                     throw new IOException(T("err_fat32"));
-                output1 = FfmpegArgs.OutputPath(it.FullPath, output!, a.Plan.TargetExtension);
+                outputPath = FfmpegArgs.OutputPath(it.FullPath, outDir!, a.Plan.TargetExtension);
                 double totalUs = Math.Max(1, mi.Duration.TotalMilliseconds * 1000);
                 int baseIdx = idx;
 
@@ -199,23 +199,23 @@ public partial class MainWindow
                 }
 
                 var (stderr, code) = await FfmpegRunner.RunAsync(ff!,
-                    FfmpegArgs.Fix(mi, a.Plan, output1, quality),
+                    FfmpegArgs.Fix(mi, a.Plan, outputPath, quality),
                     ProgressLine, null, cts.Token);
 
                 if (code != 0) throw new InvalidOperationException(LastError(stderr));
                 if (a.Plan.Sidecars.Count > 0)
-                    writtenSubs = await Task.Run(() => SubtitleFixer.CopyForOutput(output1, a.Plan.Sidecars));
-                var after = await FfmpegRunner.ProbeAsync(ff, output1, cts.Token);
-                after.ExternalSubs = Sidecars.Find(output1, ListDir(Path.GetDirectoryName(output1)!));
+                    writtenSubs = await Task.Run(() => SubtitleFixer.CopyForOutput(outputPath, a.Plan.Sidecars));
+                var after = await FfmpegRunner.ProbeAsync(ff, outputPath, cts.Token);
+                after.ExternalSubs = Sidecars.Find(outputPath, ListDir(Path.GetDirectoryName(outputPath)!));
                 var resultAnalysis = Analyzer.Analyze(after, a.Profile);
 
-                it.ResultPath = output1;
+                it.ResultPath = outputPath;
                 // A result of a different length than the original is not treated as a success
                 bool lengthMismatch = !a.Plan.Truncated && !mi.Truncated && OriginalCleanup.LengthDiffers(mi, after);
                 it.ResultOk = !lengthMismatch
                     && (resultAnalysis.Status == Severity.Ok || resultAnalysis.Issues.All(i => i.Fix == FixKind.None));
                 it.ResultMessage = lengthMismatch ? T("res_length", FormatDuration(after.Duration), FormatDuration(mi.Duration))
-                    : it.ResultOk ? T("res_ok", Path.GetFileName(output1))
+                    : it.ResultOk ? T("res_ok", Path.GetFileName(outputPath))
                                   : T("res_still", string.Join(" ", resultAnalysis.Issues.Select(IssueText)));
                 it.State = ItemState.Fixed;
                 it.IsChecked = false;
@@ -226,7 +226,7 @@ public partial class MainWindow
                 if (chkRecycle.IsChecked == true && IsPro)
                 {
                     long newSize = 0;
-                    try { newSize = new FileInfo(output1!).Length; } catch { }
+                    try { newSize = new FileInfo(outputPath!).Length; } catch { }
                     if (!OriginalCleanup.MayRecycle(mi, a.Plan, after, it.ResultOk, newSize))
                         it.ResultMessage += "\n" + T("rec_kept_check");
                     else if (!RecycleBin.IsAvailableFor(it.FullPath)) { keptNoBin++; it.ResultMessage += "\n" + T("rec_kept_nobin"); }
@@ -244,14 +244,14 @@ public partial class MainWindow
             }
             catch (OperationCanceledException)
             {
-                TryDelete(output1);
+                TryDelete(outputPath);
                 writtenSubs.ForEach(TryDelete);
                 it.State = ItemState.Done;
                 it.StatusText = "";
             }
             catch (Exception ex)
             {
-                TryDelete(output1);
+                TryDelete(outputPath);
                 writtenSubs.ForEach(TryDelete);
                 it.State = ItemState.Error;
                 it.ResultOk = false;

@@ -142,12 +142,12 @@ public partial class MainWindow
         if (diskRow == null) return;
         bool sameDisk = _srcDisk is { } s && _outDisk is { } o && string.Equals(s.Name, o.Name, StringComparison.OrdinalIgnoreCase);
         long planned = _plannedBytes;
-        bool lowFree = planned > 0 && _outDisk is { } out0 && planned > out0.Free;
+        bool lowFree = planned > 0 && _outDisk is { } outDisk && planned > outDisk.Free;
 
         // On the same disk (or without a known output disk) the planned output is shown on the source bar,
         // otherwise on a separate output bar.
         ShowDisk(_srcDisk, diskSrc, lblDiskSrcName, lblDiskSrcFree, barSrc, barSrcPlan, sameDisk || _outDisk == null ? planned : 0, "{0}");
-        if (_outDisk is { } out1 && !sameDisk)
+        if (_outDisk != null && !sameDisk)
             ShowDisk(_outDisk, diskOut, lblDiskOutName, lblDiskOutFree, barOut, barOutPlan, planned, T("disk_out_name"));
         else diskOut.Visibility = Visibility.Collapsed;
 

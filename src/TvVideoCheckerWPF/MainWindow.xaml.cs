@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     private string T(string key, params object[] args) => string.Format(CultureInfo.CurrentCulture, T(key), args);
 
     // Short display name of a format group
-    private string ds(string id) => id switch { "other" => T("fmt_other_short"), "webm" => "WebM", _ => id.ToUpperInvariant() };
+    private string FormatShortName(string id) => id switch { "other" => T("fmt_other_short"), "webm" => "WebM", _ => id.ToUpperInvariant() };
 
     private readonly HashSet<string> _formats = new(MediaInfo.FormatGroups.Select(g => g.Id));
     private static string[] LangCodes => ["sk", "en", "cz", "de"];
@@ -493,7 +493,7 @@ public partial class MainWindow : Window
         var chosen = MediaInfo.FormatGroups.Where(g => _formats.Contains(g.Id)).ToList();
         // Up to three formats are named, more are shown as a count
         string list = chosen.Count == total ? T("fmt_all")
-            : chosen.Count <= 3 ? string.Join(", ", chosen.Select(g => ds(g.Id)))
+            : chosen.Count <= 3 ? string.Join(", ", chosen.Select(g => FormatShortName(g.Id)))
             : T("fmt_n", chosen.Count, total);
         btnFormats.Content = T("fmt_btn") + ": " + list + "  ▾";
     }

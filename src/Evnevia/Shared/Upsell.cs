@@ -114,11 +114,11 @@ static class Upsell
         {
             // Exact string match. A highlight absent from the list still gets its line above, but
             // no row is bolded.
-            bool is_h = f == highlight;
+            bool isHighlighted = f == highlight;
             var row = new System.Windows.Controls.TextBlock
             {
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 3),
-                FontWeight = is_h ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
+                FontWeight = isHighlighted ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
             };
             row.Inlines.Add(new System.Windows.Documents.Run("✓  ")
             {
@@ -126,7 +126,7 @@ static class Upsell
                 FontWeight = System.Windows.FontWeights.Bold,
             });
             row.Inlines.Add(new System.Windows.Documents.Run(f));
-            row.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, is_h ? "ThemeText" : "ThemeText2");
+            row.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, isHighlighted ? "ThemeText" : "ThemeText2");
             list.Children.Add(row);
         }
         panel.Children.Add(list);
@@ -195,11 +195,11 @@ static class Upsell
         // E.g. campaign "x" with no content gives
         // "?utm_source=app&utm_medium=upsell&utm_campaign=x&utm_content=button". buyProUrl must
         // therefore have no query yet.
-        string q() => "?utm_source=app&utm_medium=upsell&utm_campaign=" + utmCampaign + "&utm_content=" + (utmContent ?? "button");
+        string UtmQuery() => "?utm_source=app&utm_medium=upsell&utm_campaign=" + utmCampaign + "&utm_content=" + (utmContent ?? "button");
         // Pages open only after the dialog has closed. HaveKey and None open nothing and are left
         // to the caller.
-        if (choice == Choice.BuyPro) ProKeyDialog.OpenUrl(buyProUrl + q());
-        if (choice == Choice.BuyAllAccess) ProKeyDialog.OpenUrl(AllAccessUrl + q());
+        if (choice == Choice.BuyPro) ProKeyDialog.OpenUrl(buyProUrl + UtmQuery());
+        if (choice == Choice.BuyAllAccess) ProKeyDialog.OpenUrl(AllAccessUrl + UtmQuery());
         return choice;
     }
 
