@@ -175,7 +175,6 @@ public partial class MainWindow
                     throw new IOException(T("err_fat32"));
                 outputPath = FfmpegArgs.OutputPath(it.FullPath, outDir!, a.Plan.TargetExtension);
                 double totalUs = Math.Max(1, mi.Duration.TotalMilliseconds * 1000);
-                int baseIdx = idx;
 
                 // ffmpeg progress lines: out_time_us=/out_time_ms= hold the position in microseconds
                 void ProgressLine(string line)
@@ -186,7 +185,7 @@ public partial class MainWindow
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         it!.StatusText = $"{frac * 100:0} %";
-                        progressBar.Value = (baseIdx + frac) * 100 / total;
+                        progressBar.Value = (idx + frac) * 100 / total;
                         if (listFiles.SelectedItem == it) lblDetailStatus.Text = it.StatusText;
                         double doneSec = frac * mi.Duration.TotalSeconds;
                         eta.Progress(doneSec);
@@ -226,7 +225,7 @@ public partial class MainWindow
                 if (chkRecycle.IsChecked == true && IsPro)
                 {
                     long newSize = 0;
-                    try { newSize = new FileInfo(outputPath!).Length; } catch { }
+                    try { newSize = new FileInfo(outputPath).Length; } catch { }
                     if (!OriginalCleanup.MayRecycle(mi, a.Plan, after, it.ResultOk, newSize))
                         it.ResultMessage += "\n" + T("rec_kept_check");
                     else if (!RecycleBin.IsAvailableFor(it.FullPath)) { keptNoBin++; it.ResultMessage += "\n" + T("rec_kept_nobin"); }

@@ -65,22 +65,22 @@ public partial class MainWindow
 
         int fixable = Items.Count(i => i.CanFix && i.Severity != Severity.Ok);
 
-        btnFilterAll.Content = T("f_all", (object)all);
-        btnFilterProblem.Content = T("f_problem", (object)problems);
-        btnFilterRisk.Content = T("f_risk", (object)risks);
-        btnFilterNoFix.Content = T("f_nofix", (object)noFix);
-        btnFilterOk.Content = T("f_ok", (object)ok);
-        btnFilterFixed.Content = T("f_fixed", (object)fixedOk);
+        btnFilterAll.Content = T("f_all", all);
+        btnFilterProblem.Content = T("f_problem", problems);
+        btnFilterRisk.Content = T("f_risk", risks);
+        btnFilterNoFix.Content = T("f_nofix", noFix);
+        btnFilterOk.Content = T("f_ok", ok);
+        btnFilterFixed.Content = T("f_fixed", fixedOk);
         btnFilterNoFix.Visibility = noFix > 0 || _filter == "nofix" ? Visibility.Visible : Visibility.Collapsed;
         btnFilterFixed.Visibility = fixedOk > 0 || _filter == "fixed" ? Visibility.Visible : Visibility.Collapsed;
 
         lblSummary.Text = all == 0 ? ""
-            : T("summary", (object)all, (object)problems, (object)risks, (object)ok, (object)sel, (object)fixable)
-              + (noFix > 0 ? T("sum_nofix", (object)noFix) : "")
-              + (fixedOk > 0 ? T("sum_fixed", (object)fixedOk) : "");
+            : T("summary", all, problems, risks, ok, sel, fixable)
+              + (noFix > 0 ? T("sum_nofix", noFix) : "")
+              + (fixedOk > 0 ? T("sum_fixed", fixedOk) : "");
 
         UpdateDiskLabel();
-        btnFix.Content = T("fix_sel", (object)sel) + (IsPro ? "" : "  🔒");
+        btnFix.Content = T("fix_sel", sel) + (IsPro ? "" : "  🔒");
         emptyState.Visibility = all == 0 ? Visibility.Visible : Visibility.Collapsed;
         UpdateFilterButtons();
     }
@@ -108,8 +108,8 @@ public partial class MainWindow
 
     // ---- Disk space -----------------------------------------------------
     private static string FormatSize(long b) =>
-        b >= 1099511627776L ? $"{(double)b / 1099511627776.0:0.0#} TB" :
-        b >= 1073741824L ? $"{(double)b / 1073741824.0:0.0} GB" : $"{(double)b / 1048576.0:0} MB";
+        b >= 1099511627776L ? $"{b / 1099511627776.0:0.0#} TB" :
+        b >= 1073741824L ? $"{b / 1073741824.0:0.0} GB" : $"{b / 1048576.0:0} MB";
 
     private static (string Name, long Free, long Total)? ReadDisk(string path)
     {

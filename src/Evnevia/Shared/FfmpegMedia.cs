@@ -220,7 +220,7 @@ public static class FfmpegMedia
         int ow, oh;
         if (info is { Width: > 0, Height: > 0 })
         {
-            // Scale to fit the Fit frame's actual ratio (assuming 16:9 is wrong at 4:3). aspect-correct w/h only, -2 keeps even numbers.
+            // Scale by the frame's own ratio: assuming 16:9 would be wrong at 4:3.
             var f = Math.Min(1.0, Math.Min((double)maxW / info.Width, (double)maxH / info.Height));
             // "& ~1" rounds down to an even number, with a minimum of 2.
             ow = Math.Max(2, (int)Math.Round(info.Width * f) & ~1);

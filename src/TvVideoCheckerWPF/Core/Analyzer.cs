@@ -42,7 +42,7 @@ public static class Analyzer
 
         if (!containerOk)
         {
-            Add("container", Severity.Problem, FixKind.Remux, Analyzer.ContainerName(cont));
+            Add("container", Severity.Problem, FixKind.Remux, ContainerName(cont));
             remux = true;
         }
 

@@ -56,7 +56,7 @@ public static class RecycleBin
         // terminator supply them. FOF_ALLOWUNDO is what routes the delete to the recycle bin.
         var op = new SHFILEOPSTRUCT
         {
-            hwnd = owner, wFunc = 3 /*FO_DELETE*/,
+            hwnd = owner, wFunc = FO_DELETE,
             pFrom = string.Join("\0", existing) + "\0",
             fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_WANTNUKEWARNING
         };
