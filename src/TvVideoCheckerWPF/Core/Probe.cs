@@ -248,8 +248,8 @@ public sealed class MediaInfo
                 else { var mt = RxTbr.Match(rest); if (mt.Success) v.Fps = double.Parse(mt.Groups["f"].Value, CultureInfo.InvariantCulture) * (mt.Groups["k"].Success ? 1000 : 1); }
                 var mpf = RxPixFmt.Match(rest);
                 if (mpf.Success) v.PixFmt = mpf.Groups["pf"].Value;
-                v.IsHdr = rest.Contains("smpte2084") || rest.Contains("arib-std-b67");
                 v.IsHlg = rest.Contains("arib-std-b67");
+                v.IsHdr = v.IsHlg || rest.Contains("smpte2084");
                 // Motion JPEG in AVI is real video. Elsewhere, mjpeg is treated as cover art only
                 // when the line says "attached".
                 v.IsAttachedPicture = rest.Contains("(attached pic)") || codec is "png" or "bmp"
